@@ -2,6 +2,10 @@ using Telmetra.Data;
 
 namespace Telmetra.Lib
 {
+	public delegate void RestoreEventDelegate(RestoreEventArgs args);
+
+	public delegate void RestoreCompletedDelegate(RestoreEventArgs args);
+
 	/// <summary>
 	/// Carries connection progress and status. A Progress of -1 means no progress value applies.
 	/// </summary>
