@@ -13,6 +13,38 @@ namespace Telmetra.Lib
         [DllImport("kernel32.dll")]
         static extern uint GetLogicalDrives();
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        static extern IntPtr CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes,
+            uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+        [DllImport("kernel32.dll")]
+        static extern bool DeviceIoControl(IntPtr hDevice, uint dwIoControlCode, IntPtr lpInBuffer, uint nInBufferSize,
+            out long lpOutBuffer, uint nOutBufferSize, out uint lpBytesReturned, IntPtr lpOverlapped);
+
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
+
+        /// <summary>
+        /// Returns 0 when physical disk diskNumber exists and holds at least size bytes, -1 when it
+        /// cannot be opened or measured, and -2 when it is smaller.
+        /// </summary>
+        public static int DoesPhysicalDiskExist(int diskNumber, long size)
+        {
+            // GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING
+            IntPtr disk = CreateFileW(String.Format(@"\\.\PhysicalDrive{0}", diskNumber), 0x80000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            if (disk == new IntPtr(-1))
+                return -1;
+
+            long length;
+            uint returned;
+            // IOCTL_DISK_GET_LENGTH_INFO
+            bool measured = DeviceIoControl(disk, 0x7405C, IntPtr.Zero, 0, out length, 8, out returned, IntPtr.Zero);
+            CloseHandle(disk);
+            if (!measured)
+                return -1;
+            return length < size ? -2 : 0;
+        }
+
         /// <summary>
         /// Removes quotes and line breaks so a volume name cannot close the quoted label or start a
         /// new diskpart command.
