@@ -25,6 +25,37 @@ namespace Telmetra.Lib
         /// </summary>
         [DllImport("kernel32.dll")]
         private static extern uint GetLogicalDrives();
+
+        [DllImport("kernel32.dll")]
+        private static extern unsafe void* CreateEventW(void* lpEventAttributes, bool bManualReset, bool bInitialState, void* lpName);
+
+        [DllImport("kernel32.dll")]
+        private static extern unsafe bool SetEvent(void* hEvent);
+
+        [DllImport("kernel32.dll")]
+        private static extern unsafe bool CloseHandle(void* hObject);
+
+        private const uint GENERIC_READ = 0x80000000;
+        private const uint FILE_SHARE_READ = 1;
+        private const uint OPEN_EXISTING = 3;
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern unsafe void* CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, void* lpSecurityAttributes,
+            uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
+
+        [DllImport("kernel32.dll")]
+        private static extern unsafe bool SetFilePointerEx(void* hFile, long liDistanceToMove, long* lpNewFilePointer, uint dwMoveMethod);
+
+        [DllImport("kernel32.dll")]
+        private static extern unsafe bool ReadFile(void* hFile, byte* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, void* lpOverlapped);
+
+        /// <summary>
+        /// Owner, group and DACL; the SACL would need the security privilege.
+        /// </summary>
+        private const uint SECURITY_INFORMATION = 0x1 | 0x2 | 0x4;
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        private static extern unsafe bool SetFileSecurityW(string lpFileName, uint SecurityInformation, byte* pSecurityDescriptor);
         #endregion
 
         #region Restore Preread Methods
@@ -274,21 +305,9 @@ namespace Telmetra.Lib
 
                 foreach (var path2 in dirList)
                 {
-                    path = path2;
-                    // Snapshot paths start with a three-character root such as "C:\". With "C:\"
-                    // mapped to "E:\", "C:\Users\" becomes "E:\Users".
-                    string drletter = path.Substring(0, 3);
-                    if (!m_VolumeMapping.ContainsKey(drletter))
+                    path = MapFolderPath(path2);
+                    if (path == null)
                         continue;
-                    String vol_path = m_VolumeMapping[drletter];
-                    path = String.Format(@"{0}{1}", vol_path, path.Substring(3));
-
-                    // strip last back slash if not root folder, throws exception
-                    if (path.EndsWith(@"\") && path.Length > 3)
-                    {
-                        path = path.Substring(0, path.Length - 1);
-                    }
-               
 
                     try
                     {
@@ -320,6 +339,27 @@ namespace Telmetra.Lib
             m_RestoreLog.Info("Directory structure restored");
 
             return 0;
+        }
+
+        /// <summary>
+        /// The local path of a snapshot folder, or null when its volume is not mapped.
+        /// </summary>
+        string MapFolderPath(string path)
+        {
+            // Snapshot paths start with a three-character root such as "C:\". With "C:\"
+            // mapped to "E:\", "C:\Users\" becomes "E:\Users".
+            string drletter = path.Substring(0, 3);
+            if (!m_VolumeMapping.ContainsKey(drletter))
+                return null;
+            String vol_path = m_VolumeMapping[drletter];
+            path = String.Format(@"{0}{1}", vol_path, path.Substring(3));
+
+            // strip last back slash if not root folder, throws exception
+            if (path.EndsWith(@"\") && path.Length > 3)
+            {
+                path = path.Substring(0, path.Length - 1);
+            }
+            return path;
         }
 
         /// <summary>
@@ -587,12 +627,143 @@ namespace Telmetra.Lib
                 callback(args);
         }
 
+        /// <summary>
+        /// Records a downloaded part as received, or as faulty on an error.
+        /// </summary>
         void OnDownloadCompleted(FilePart dli, object error)
         {
+            if (error != null)
+                m_RestoreLog.Warn("downloading part {0} of {1}, Error: {2}", new object[] { dli.PartNumber, dli.Hash, error });
+
+            if (m_RecoveryDb.SetPartState(dli, error == null ? ItemState.Received : ItemState.Faulty))
+                Interlocked.Increment(ref m_FilesDownloaded);
+        }
+
+        /// <summary>
+        /// Starts the file copy thread and the 'StartFiles' command, downloads the parts the server
+        /// prepares until ShouldStopAssembly says stop, then lets the copy thread finish.
+        /// </summary>
+        unsafe int ReceiveAssembledFiles()
+        {
+            m_hFileCopierEvent = CreateEventW(null, true, false, null);
+            m_Downloaders = new List<Api.PartDownloader>();
+
+            CopyThreadHandle = new Thread(new ThreadStart(this.FileCopyThreadMain));
+            CopyThreadHandle.IsBackground = true;
+            CopyThreadHandle.Start();
+            m_CopyThreadState = CopyThreadState.Running;
+
+            int commandId = SendCommand("StartFiles");
+            if (commandId >= 0)
+            {
+                WaitForCommandStatus(commandId, "Executing");
+
+                int failedTries = 0;
+                while (!ShouldStopAssembly(commandId, ref failedTries))
+                {
+                    List<Api.FilePart> parts = m_RecSessionClient.GetPreparedParts();
+                    m_LastRespPartCount = parts.Count;
+                    foreach (Api.FilePart p in parts)
+                    {
+                        InspectAndAddPart(p);
+                        if (p.Status != "Ready")
+                            continue;
+
+                        FilePart part = m_RecoveryDb.GetFileParts(p.Hash).Find(x => x.PartNumber == p.Part);
+                        Api.PartDownloader downloader = new Api.PartDownloader(m_RecSessionClient, p, part.Path);
+                        downloader.Completed += error => OnDownloadCompleted(part, error);
+                        m_Downloaders.Add(downloader);
+                        m_RecoveryDb.SetPartState(part, ItemState.Receiving);
+                        downloader.Start();
+                    }
+
+                    if (parts.Count == 0)
+                        Thread.Sleep(1000);
+                }
+            }
+
+            SetEvent(m_hFileCopierEvent);
+            CopyThreadHandle.Join();
+            m_CopyThreadState = CopyThreadState.Stopped;
+
+            return commandId < 0 ? -1 : 0;
         }
 
         #endregion
         #region Security Retrieval Methods
+
+        /// <summary>
+        /// Downloads the backup's security tank into m_SecBlockFolder and opens it as
+        /// m_hSecBlocksTank. Returns a negative number on failure.
+        /// </summary>
+        unsafe int RetrieveSecurityBlocks()
+        {
+            string tankPath = String.Format(@"{0}\Security.tank", m_SecBlockFolder);
+            m_RestoreLog.Info("Downloading security tank");
+
+            Api.GenericResponse resp = m_RecSessionClient.DownloadSecurityTank(tankPath, OnSecTankDownloadProgress);
+            if (resp.Status != "Ok")
+            {
+                m_RestoreLog.Error("Security tank download, Error={0}, Message={1}", new object[] { resp.Error, resp.ErrorMessage });
+                return -1;
+            }
+
+            m_hSecBlocksTank = CreateFileW(tankPath, GENERIC_READ, FILE_SHARE_READ, null, OPEN_EXISTING, 0, null);
+            if (m_hSecBlocksTank == (void*)-1)
+            {
+                m_RestoreLog.Error("Opening security tank {0}", tankPath);
+                return -2;
+            }
+
+            m_RestoreLog.Info("Security tank downloaded");
+            return 0;
+        }
+
+        /// <summary>
+        /// Reads an item's security descriptor from the tank into m_pSecBuffer and applies it to
+        /// path. Failures are logged to m_FileCopyLog.
+        /// </summary>
+        unsafe int ApplySecurityBlock(Int64 offset, int length, string path)
+        {
+            uint read;
+            if (length > 0 && length <= 0x100000
+                && SetFilePointerEx(m_hSecBlocksTank, offset, null, 0)
+                && ReadFile(m_hSecBlocksTank, m_pSecBuffer, (uint)length, &read, null) && read == length
+                && SetFileSecurityW(path, SECURITY_INFORMATION, m_pSecBuffer))
+                return 0;
+
+            m_FileCopyLog.Warn("restoring security of {0}", path);
+            return -1;
+        }
+
+        int RestoreFileSecurity(SnpFile file, string path)
+        {
+            return ApplySecurityBlock(file.SecOffset, file.SecLength, path);
+        }
+
+        /// <summary>
+        /// Applies a folder's stored security descriptor and times to its mapped path.
+        /// </summary>
+        int RestoreDirectorySecurity(PathRecord dir)
+        {
+            string path = MapFolderPath(dir.Path);
+            if (path == null)
+                return -1;
+
+            int result = ApplySecurityBlock(dir.SecOffset, dir.SecLength, path);
+            try
+            {
+                Directory.SetCreationTimeUtc(path, dir.CreationTime);
+                Directory.SetLastAccessTimeUtc(path, dir.LastAccessTime);
+                Directory.SetLastWriteTimeUtc(path, dir.LastWriteTime);
+            }
+            catch (Exception ex)
+            {
+                m_FileCopyLog.Warn("restoring times of {0}, Error: {1}", new object[] { path, ex });
+                result = -1;
+            }
+            return result;
+        }
 
         /// <summary>
         /// Applies stored security and metadata to every snapshot folder and reports progress per

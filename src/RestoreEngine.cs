@@ -131,12 +131,54 @@ namespace Telmetra.Lib
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Frees the security buffer and closes the native handles; safe to call more than once.
+        /// </summary>
+        unsafe void shutdown()
+        {
+            if (m_pSecBuffer != null)
+                Marshal.FreeHGlobal((IntPtr)m_pSecBuffer);
+            m_pSecBuffer = null;
+
+            if (m_hSecBlocksTank != (void*)-1)
+                CloseHandle(m_hSecBlocksTank);
+            m_hSecBlocksTank = (void*)-1;
+
+            if (m_hFileCopierEvent != null)
+                CloseHandle(m_hFileCopierEvent);
+            m_hFileCopierEvent = null;
+        }
+
         public static string GetEngineVersion()
         {
             return "2.2.4.220";
         }
 
         #region Restore Worker Thread
+        /// <summary>
+        /// The thread body started by RunRestore. RestoreCompleted is raised only when the restore
+        /// ran to its end, the boot step included.
+        /// </summary>
+        public void RestoreThreadMain()
+        {
+            try
+            {
+                /*
+                 * An exception here would end the whole process, so it is caught and logged.
+                 */
+                RestoreThread();
+            }
+            catch (Exception ex)
+            {
+                if (m_RestoreLog != null)
+                    m_RestoreLog.Error("MAIN - RestoreThread\n{0}", ex);
+                return;
+            }
+
+            if (m_RestoreThreadState == RestoreThreadState.RestoringBootSector)
+                raise_RestoreCompleted(new RestoreEventArgs("Restore completed", ErrorCode.NoError));
+        }
+
         /// <summary>
         /// Runs the whole restore in a fixed order. Each step depends on state set by the one
         /// before it, and most failures return early without raising RestoreCompleted.
