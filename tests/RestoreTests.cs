@@ -41,7 +41,9 @@ namespace Telmetra.Tests
             DateTime deadline = DateTime.Now.AddMinutes(1);
             while (!engine.RestoreThreadHandle.Join(200) && DateTime.Now < deadline)
                 engine.UpdateRecoveryProgress();
-            engine.Dispose();
+            // A restore that hangs past the deadline keeps its handles, so its threads don't crash the run.
+            if (!engine.RestoreThreadHandle.IsAlive)
+                engine.Dispose();
         }
     }
 
