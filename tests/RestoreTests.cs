@@ -30,7 +30,10 @@ namespace Telmetra.Tests
             byte[] big = new byte[(3 << 20) / 2];
             new Random(1).NextBytes(big);
             File.WriteAllBytes(Path.Combine(Source, "docs", "big.bin"), big);
+            File.WriteAllText(Path.Combine(Source, "docs", "lost.txt"), "lost");
             string backup = Api.BackupMaker.Make(Environment.GetEnvironmentVariable("TELMETRA_STORE"), 1, 1, Source);
+            // The store loses the content of lost.txt, SHA-1 of "lost".
+            File.Delete(Path.Combine(backup, "Files", "2010281d5053cc58bfd1e227e18c25a20f335f33"));
 
             Folder = World.Enter();
             RestoreEngine engine = World.NewEngine(1, Path.Combine(backup, "Telmetra.db"));
@@ -83,8 +86,18 @@ namespace Telmetra.Tests
             Assert.NotEqual(fileDescriptor, folderDescriptor);
 
             Assert.EndsWith("Restore completed", File.ReadAllLines(@"C:\Telmetra.Recovery\Restore.log").Last());
-            Assert.Contains("File Dedupe Gain 2 ", File.ReadAllText(@"C:\Telmetra.Recovery\FileCopy.log"));
+            Assert.Contains("File Dedupe Gain 3 ", File.ReadAllText(@"C:\Telmetra.Recovery\FileCopy.log"));
             Assert.Contains("/s B: /f ALL", File.ReadAllText("bcdboot.log"));
+        }
+
+        [Fact]
+        public void Restore_SkipsAFileTheStoreLacks_AndLogsIt()
+        {
+            Environment.CurrentDirectory = m_Run.Folder;
+
+            Assert.False(File.Exists(@"C:\docs\lost.txt"));
+            Assert.Contains(@"C:\docs\lost.txt [4 B]", File.ReadAllText(@"C:\Telmetra.Recovery\Restore.log"));
+            Assert.Equal(1, m_Run.Progress.Last().FilesNotFound);
         }
 
         [Fact]
@@ -93,8 +106,8 @@ namespace Telmetra.Tests
             Diags first = m_Run.Progress.First(), last = m_Run.Progress.Last();
 
             Assert.True(first.FilesCopied < last.FilesCopied);
-            Assert.Equal(3, last.FilesTotal);
-            Assert.Equal(last.FilesTotal, last.FilesCopied);
+            Assert.Equal(4, last.FilesTotal);
+            Assert.Equal(3, last.FilesCopied);
             Assert.Equal(3, last.PartsTotal);
         }
 
