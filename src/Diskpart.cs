@@ -104,11 +104,14 @@ namespace Telmetra.Lib
             ProcessStartInfo startInfo = new ProcessStartInfo("diskpart.exe", arguments);
             startInfo.CreateNoWindow = true;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            Process process = Process.Start(startInfo);
-            process.WaitForExit();
-            // This is diskpart's exit code, 0 on success. -999 is kept for the temp-file failure
-            // so callers can tell the two apart.
-            return process.ExitCode;
+            using (Process process = Process.Start(startInfo))
+            {
+                process.WaitForExit();
+                File.Delete(fileName);
+                // This is diskpart's exit code, 0 on success. -999 is kept for the temp-file failure
+                // so callers can tell the two apart.
+                return process.ExitCode;
+            }
         }
 
         public static int PrepareDisk(List<Disk> snapshotDisks, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int msfPartitionSize, char startLetter)
@@ -155,8 +158,8 @@ namespace Telmetra.Lib
 				script.Append("format quick fs=fat32 label=\"System\"\n");
 				// Both layouts put the boot partition on B, so that letter is expected to be free.
 				script.Append("assign letter=\"B\"\n\n");
-				script.AppendFormat("create partition msr size={0}\n", msfPartitionSize);
-				script.Append("format quick fs=ntfs label=\"System Reserved\"\n\n");
+				// An MSR partition holds no volume, so it is not formatted.
+				script.AppendFormat("create partition msr size={0}\n\n", msfPartitionSize);
 			}
 			else
 			{
@@ -229,9 +232,12 @@ namespace Telmetra.Lib
 			ProcessStartInfo startInfo = new ProcessStartInfo("diskpart.exe", arguments);
 			startInfo.CreateNoWindow = true;
 			startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			Process process = Process.Start(startInfo);
-			process.WaitForExit();
-			return process.ExitCode;
+			using (Process process = Process.Start(startInfo))
+			{
+				process.WaitForExit();
+				File.Delete(fileName);
+				return process.ExitCode;
+			}
 		}
 
 		public static int PrepareDisk(Disk snapshotDisk, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int msfPartitionSize, char startLetter)
@@ -271,8 +277,8 @@ namespace Telmetra.Lib
 				script.Append("create partition efi size=100\n");
 				script.Append("format quick fs=fat32 label=\"System\"\n");
 				script.Append("assign letter=\"B\"\n\n");
-				script.AppendFormat("create partition msr size={0}\n", msfPartitionSize);
-				script.Append("format quick fs=ntfs label=\"System Reserved\"\n\n");
+				// An MSR partition holds no volume, so it is not formatted.
+				script.AppendFormat("create partition msr size={0}\n\n", msfPartitionSize);
 			}
             // Letters are handed out one after another, starting after startLetter. The snapshot's
             // letters are not used. Each call reads the live drive table, and letters assigned in
@@ -331,9 +337,12 @@ namespace Telmetra.Lib
 			ProcessStartInfo startInfo = new ProcessStartInfo("diskpart.exe", arguments);
 			startInfo.CreateNoWindow = true;
 			startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			Process process = Process.Start(startInfo);
-			process.WaitForExit();
-			return process.ExitCode;
+			using (Process process = Process.Start(startInfo))
+			{
+				process.WaitForExit();
+				File.Delete(fileName);
+				return process.ExitCode;
+			}
 		}
 	}
 }
