@@ -15,13 +15,15 @@ namespace Telmetra.Lib
 		{
 			try
 			{
-				WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-				DirectorySecurity acl = Directory.GetAccessControl(path);
+				using (WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent())
+				{
+					DirectorySecurity acl = Directory.GetAccessControl(path);
 
-				acl.SetOwner(currentIdentity.User);
-				
-				Directory.SetAccessControl(path, acl);
-				return true;
+					acl.SetOwner(currentIdentity.User);
+					
+					Directory.SetAccessControl(path, acl);
+					return true;
+				}
 			}
 			catch (Exception)
 			{ }

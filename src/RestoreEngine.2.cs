@@ -164,7 +164,7 @@ namespace Telmetra.Lib
 
         /// <summary>
         /// Gets a session token and store from the server, then blocks until the server reports the
-        /// "StartSession" command as "Executed".
+        /// "StartSession" command as "Executed", or the wait fails.
         /// </summary>
         int StartRecoverySession()
         {
@@ -213,14 +213,16 @@ namespace Telmetra.Lib
         }
 
         /// <summary>
-        /// Polls every 2 seconds with no limit. Non-Ok responses and other statuses simply keep it
-        /// looping, and it only ever returns 0.
+        /// Polls every 2 seconds and returns 0 once the command has waitStatus. A response that is
+        /// not Ok, or a status other than that and "Executing", is a failed try; after more than
+        /// 10 of them it returns -1.
         /// </summary>
         private int WaitForCommandStatus( int cmdId, string waitStatus)
         {
             m_RestoreLog.Info("WaitForCommandStatus {0} - ForStatus: {1}", new object[] {cmdId, waitStatus});
 
             Api.CommandStatusResp statusResp;
+            int failedTries = 0;
 
             while(true)
             {
@@ -229,6 +231,13 @@ namespace Telmetra.Lib
                 statusResp = m_RecSessionClient.GetCommandStatus(cmdId);
                 if ((statusResp.Status == "Ok") && (statusResp.CommandStatus == waitStatus))
                     break;
+
+                if (((statusResp.Status != "Ok") || (statusResp.CommandStatus != "Executing")) && (++failedTries > 10))
+                {
+                    m_RestoreLog.Warn("Command {0} status '{1}' is not '{2}', Error={3}, Message={4}",
+                        new object[] { cmdId, statusResp.CommandStatus, waitStatus, statusResp.Error, statusResp.ErrorMessage });
+                    return -1;
+                }
             }
 
             m_RestoreLog.Info("Command status matched");
@@ -291,6 +300,10 @@ namespace Telmetra.Lib
             RestoreEventDelegate callback = this.UpdateStatus;
             RestoreEventArgs args;
 
+            // The total covers every volume before the first folder is reported.
+            foreach (var volume in m_RestoreVolumes)
+                m_TotalFolders += m_SnapshotDb.GetAllFolderNames(volume + "%").Count;
+
             foreach (var volume in m_RestoreVolumes)
             {
 
@@ -300,8 +313,6 @@ namespace Telmetra.Lib
                 List<string> dirList = m_SnapshotDb.GetAllFolderNames(searchstr);
                 if (dirList.Count == 0)
                     continue;
-
-                m_TotalFolders += dirList.Count;
 
                 foreach (var path2 in dirList)
                 {
@@ -426,16 +437,18 @@ namespace Telmetra.Lib
                     try
                     {
                         partStream = File.OpenRead(partPath);
+                        partStream.CopyTo(firstFile);
                     }
                     catch (Exception ex)
                     {
-                        this.m_FileCopyLog.Error("opening part file {0}, Error: {1}", new object[] { partPath, ex });
+                        this.m_FileCopyLog.Error("reading part file {0}, Error: {1}", new object[] { partPath, ex });
+                        if (partStream != null)
+                            partStream.Close();
                         firstFile.Close();
                         File.Delete(firstFilePath);
                         return -1;
                     }
 
-                    partStream.CopyTo(firstFile);
                     partStream.Close();
                     
                     try
@@ -563,10 +576,10 @@ namespace Telmetra.Lib
         /// <summary>
         /// Check if restore session is in a faulted state
         /// </summary>
-        /// <param name="commandId">id of the 'StartFiles' command</param>
+        /// <param name="commandId">id of the 'StartFiles' command, the new one once it is sent again</param>
         /// <param name="iFailedTries">count of failed status checks</param>
         /// <returns>true if the assembly should stop</returns>
-        bool ShouldStopAssembly(int commandId, ref int iFailedTries)
+        bool ShouldStopAssembly(ref int commandId, ref int iFailedTries)
         {
             // Once all files are copied the session is expected to time out, so its status is no
             // longer checked.
@@ -596,10 +609,11 @@ namespace Telmetra.Lib
                         new object[] { status.CommandStatus, "Executing" });
 
                     m_RestoreLog.Info("sending command 'StartFiles' again");
-                    commandId = SendCommand("StartFiles");
-                    WaitForCommandStatus(commandId, "Executing");
-
-                    m_RestoreLog.Info("command 'StartFiles' worked");
+                    int resentId = SendCommand("StartFiles");
+                    if (resentId >= 0)
+                        commandId = resentId;
+                    if (WaitForCommandStatus(commandId, "Executing") == 0)
+                        m_RestoreLog.Info("command 'StartFiles' worked");
 
                 }
             }
@@ -659,7 +673,7 @@ namespace Telmetra.Lib
                 WaitForCommandStatus(commandId, "Executing");
 
                 int failedTries = 0;
-                while (!ShouldStopAssembly(commandId, ref failedTries))
+                while (!ShouldStopAssembly(ref commandId, ref failedTries))
                 {
                     List<Api.FilePart> parts = m_RecSessionClient.GetPreparedParts();
                     m_LastRespPartCount = parts.Count;
@@ -773,13 +787,13 @@ namespace Telmetra.Lib
         {
 
             int i = 0;
-            int totalFolders = 0;
+            // RestoreFolders has counted the folders of every volume.
+            Int64 totalFolders = m_TotalFolders;
             foreach (String volume in m_RestoreVolumes)
             {
                 string searchstr = volume;
                 searchstr += "%";
                 List<PathRecord> allPaths = m_SnapshotDb.GetAllPaths(searchstr);
-                totalFolders += allPaths.Count;
                 foreach (PathRecord dirRec in allPaths)
                 {
                     RestoreDirectorySecurity(dirRec);

@@ -296,8 +296,8 @@ namespace Telmetra.Lib
 
             // wait until all file submits done at the backend and session can be ended
             m_RestoreThreadState = RestoreThreadState.WaitingForServerToSubmit;
-            // The result is ignored. WaitForCommandStatus only returns once the status is
-            // "Executed", so this blocks until the server reports it.
+            // The result is ignored. This blocks until the server reports "Executed" or the wait
+            // fails, and the session is ended below either way.
             SendAndWaitForCommand("EndSession", "Executed");
             //Wait 1 sec
 
