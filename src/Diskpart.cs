@@ -114,7 +114,7 @@ namespace Telmetra.Lib
             }
         }
 
-        public static int PrepareDisk(List<Disk> snapshotDisks, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int msfPartitionSize, char startLetter)
+        public static int PrepareDisk(List<Disk> snapshotDisks, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int systemReservedSize, char startLetter)
 		{
             int diskResult = DoesPhysicalDiskExist(systemDisk.DiskNumber, snapshotDisks[0].DiskSize);
             if (diskResult != 0)
@@ -159,20 +159,20 @@ namespace Telmetra.Lib
 				// Both layouts put the boot partition on B, so that letter is expected to be free.
 				script.Append("assign letter=\"B\"\n\n");
 				// An MSR partition holds no volume, so it is not formatted.
-				script.AppendFormat("create partition msr size={0}\n\n", msfPartitionSize);
+				script.AppendFormat("create partition msr size={0}\n\n", systemReservedSize);
 			}
 			else
 			{
-				script.AppendFormat("create partition primary size={0}\n", msfPartitionSize);
+				script.AppendFormat("create partition primary size={0}\n", systemReservedSize);
 				script.Append("format quick fs=ntfs label=\"System Reserved\"\n");
 				script.Append("active\n");
 				script.Append("assign letter=\"B\"\n\n");
 			}
 
-            // usedDrives is really a free-letter mask, with a set bit meaning the letter is free.
+            // A set bit in freeDrives means the letter is free.
             // Each letter assigned below clears its bit, so two volumes never get the same letter.
-            uint usedDrives = GetLogicalDrives();
-            usedDrives ^= 0x3ffffff;
+            uint freeDrives = GetLogicalDrives();
+            freeDrives ^= 0x3ffffff;
 
             for (int j = 0; j < snapshotVolumes.Count; j++)
 			{
@@ -200,12 +200,12 @@ namespace Telmetra.Lib
                 uint bitmask = 1U << (oldLetter - 'A');
                 // The snapshot's own letter is kept when it is free. Otherwise the next free
                 // letter after it is used.
-                if ((bitmask & usedDrives) == 0)
+                if ((bitmask & freeDrives) == 0)
                 {
                     for (oldLetter++; oldLetter <= 'Z'; oldLetter++)
                     {
                         bitmask = 1U << (oldLetter - 'A');
-                        if ((bitmask & usedDrives) != 0)
+                        if ((bitmask & freeDrives) != 0)
                             break;
                     }
                 }
@@ -220,7 +220,7 @@ namespace Telmetra.Lib
                     volumeMapping[oldMountPoint] = string.Format(@"{0}:\", oldLetter);
 
                     script.AppendFormat("assign letter=\"{0}\"\n\n", oldLetter);
-                    usedDrives &= ~(bitmask);
+                    freeDrives &= ~(bitmask);
                 }
             }
 			
@@ -240,7 +240,7 @@ namespace Telmetra.Lib
 			}
 		}
 
-		public static int PrepareDisk(Disk snapshotDisk, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int msfPartitionSize, char startLetter)
+		public static int PrepareDisk(Disk snapshotDisk, BasicDisk systemDisk, Dictionary<string, string> volumeMapping, int systemReservedSize, char startLetter)
 		{
 			// Only the first snapshot volume layout is used here. Every volume, including the last
 			// one, is given a letter.
@@ -266,7 +266,7 @@ namespace Telmetra.Lib
 
 			if (snapshotDisk.PartitionStyle == (uint)Disk.PARTITION_STYLES.MBR)
 			{
-				script.AppendFormat("create partition primary size={0}\n", msfPartitionSize);
+				script.AppendFormat("create partition primary size={0}\n", systemReservedSize);
 				script.Append("format quick fs=ntfs label=\"System Reserved\"\n");
 				script.Append("active\n");
 				script.Append("assign letter=\"B\"\n\n");
@@ -278,7 +278,7 @@ namespace Telmetra.Lib
 				script.Append("format quick fs=fat32 label=\"System\"\n");
 				script.Append("assign letter=\"B\"\n\n");
 				// An MSR partition holds no volume, so it is not formatted.
-				script.AppendFormat("create partition msr size={0}\n\n", msfPartitionSize);
+				script.AppendFormat("create partition msr size={0}\n\n", systemReservedSize);
 			}
             // Letters are handed out one after another, starting after startLetter. The snapshot's
             // letters are not used. Each call reads the live drive table, and letters assigned in
@@ -321,11 +321,11 @@ namespace Telmetra.Lib
 				script.AppendFormat("format quick fs=ntfs label=\"{0}\"\n", SanitizeLabel(lastVolume.Name));
 
             letter = GetNextFreeDriveLetter(letter);
-            string last_oldMountPoint = lastVolume.MountPoint;
-            if (last_oldMountPoint != "")
+            string lastMountPoint = lastVolume.MountPoint;
+            if (lastMountPoint != "")
             {
-                last_oldMountPoint = last_oldMountPoint.Substring(0, 3);
-                volumeMapping[last_oldMountPoint] = string.Format(@"{0}:\", letter);
+                lastMountPoint = lastMountPoint.Substring(0, 3);
+                volumeMapping[lastMountPoint] = string.Format(@"{0}:\", letter);
             }
             script.AppendFormat("assign letter=\"{0}\"\n\n", letter);
 			

@@ -73,14 +73,14 @@ namespace Telmetra.Lib
 			string message2,
 			double progressProc,
 			double progressFile,
-			string messFile,
+			string messageFile,
 			object @object
 		)
 		{
 			Title = null;
 			Message = message;
 			Message2 = message2;
-			MessageFile = messFile;
+			MessageFile = messageFile;
 			ErrorCode = errorCode;
 			ProgressProc = progressProc;
 			ProgressFile = progressFile;

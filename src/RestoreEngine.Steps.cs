@@ -314,9 +314,9 @@ namespace Telmetra.Lib
                 if (dirList.Count == 0)
                     continue;
 
-                foreach (var path2 in dirList)
+                foreach (var snapshotPath in dirList)
                 {
-                    path = MapFolderPath(path2);
+                    path = MapFolderPath(snapshotPath);
                     if (path == null)
                         continue;
 
@@ -359,11 +359,11 @@ namespace Telmetra.Lib
         {
             // Snapshot paths start with a three-character root such as "C:\". With "C:\"
             // mapped to "E:\", "C:\Users\" becomes "E:\Users".
-            string drletter = path.Substring(0, 3);
-            if (!m_VolumeMapping.ContainsKey(drletter))
+            string drive = path.Substring(0, 3);
+            if (!m_VolumeMapping.ContainsKey(drive))
                 return null;
-            String vol_path = m_VolumeMapping[drletter];
-            path = String.Format(@"{0}{1}", vol_path, path.Substring(3));
+            String volumePath = m_VolumeMapping[drive];
+            path = String.Format(@"{0}{1}", volumePath, path.Substring(3));
 
             // strip last back slash if not root folder, throws exception
             if (path.EndsWith(@"\") && path.Length > 3)
@@ -382,12 +382,12 @@ namespace Telmetra.Lib
         private int CopyFile(RestoreFile file, SnapshotDb snapshotDb)
         {
             string firstFilePath;
-            string mappedDrLetter;
+            string targetPath;
             List<SnpFile> targets;
             SnpFile target;
             FileStream firstFile = null;
 
-            int status;
+            int i;
             string localPath;
 
             targets = snapshotDb.GetFilesWithHash(file.Hash);
@@ -400,9 +400,9 @@ namespace Telmetra.Lib
                 return -1;
             }
 
-            String vol_path = m_VolumeMapping[drive];
+            String volumePath = m_VolumeMapping[drive];
             
-            localPath = String.Format(@"{0}{1}", vol_path, targets[0].Path.Substring(3));
+            localPath = String.Format(@"{0}{1}", volumePath, targets[0].Path.Substring(3));
 
             // localPath is the folder that holds the target, not the file itself.
             if (!Directory.Exists(localPath))
@@ -489,10 +489,10 @@ namespace Telmetra.Lib
 
             // Copy failures for extra targets are logged and skipped, and the method still returns
             // 0.
-            for (status = 1; status < targets.Count; status++)
+            for (i = 1; i < targets.Count; i++)
             {
 
-                target = targets[status];
+                target = targets[i];
 
                 //mapped drive letter
                 drive = target.Path.Substring(0, 3);
@@ -502,21 +502,21 @@ namespace Telmetra.Lib
                     continue;
                 }
 
-                vol_path = m_VolumeMapping[drive];
+                volumePath = m_VolumeMapping[drive];
 
                 // take mapped drive letter
-                localPath = String.Format(@"{0}{1}", vol_path, target.Path.Substring(3));
+                localPath = String.Format(@"{0}{1}", volumePath, target.Path.Substring(3));
 
                 if (!Directory.Exists(localPath))
                     Directory.CreateDirectory(localPath);
 
-                mappedDrLetter = String.Format(@"{0}\{1}", localPath, target.Name);
+                targetPath = String.Format(@"{0}\{1}", localPath, target.Name);
 
                 try
                 {
-                    File.Copy(firstFilePath, mappedDrLetter);
+                    File.Copy(firstFilePath, targetPath);
 
-                    RestoreFileSecurity(target, mappedDrLetter);
+                    RestoreFileSecurity(target, targetPath);
 
                     m_FilesRestored++;
                     m_SizeRestored += file.Size;
@@ -524,7 +524,7 @@ namespace Telmetra.Lib
                 }
                 catch (Exception ex)
                 {
-                    this.m_FileCopyLog.Error("copying to file {0}, Error: {1}", new object[] { mappedDrLetter, ex });
+                    this.m_FileCopyLog.Error("copying to file {0}, Error: {1}", new object[] { targetPath, ex });
                 }
             }
 
@@ -577,9 +577,9 @@ namespace Telmetra.Lib
         /// Check if restore session is in a faulted state
         /// </summary>
         /// <param name="commandId">id of the 'StartFiles' command, the new one once it is sent again</param>
-        /// <param name="iFailedTries">count of failed status checks</param>
+        /// <param name="failedTries">count of failed status checks</param>
         /// <returns>true if the assembly should stop</returns>
-        bool ShouldStopAssembly(ref int commandId, ref int iFailedTries)
+        bool ShouldStopAssembly(ref int commandId, ref int failedTries)
         {
             // Once all files are copied the session is expected to time out, so its status is no
             // longer checked.
@@ -596,9 +596,9 @@ namespace Telmetra.Lib
             {
                 if (status.CommandStatus != "Executing")
                 {
-                    iFailedTries++;
+                    failedTries++;
 
-                    int tries = iFailedTries;
+                    int tries = failedTries;
                     if (tries > 10)
                     {
                         m_RestoreLog.Warn("Stopping restore process after {0} failed tries to server", new object[] { tries });
@@ -644,12 +644,12 @@ namespace Telmetra.Lib
         /// <summary>
         /// Records a downloaded part as received, or as faulty on an error.
         /// </summary>
-        void OnDownloadCompleted(FilePart dli, object error)
+        void OnDownloadCompleted(FilePart part, object error)
         {
             if (error != null)
-                m_RestoreLog.Warn("downloading part {0} of {1}, Error: {2}", new object[] { dli.PartNumber, dli.Hash, error });
+                m_RestoreLog.Warn("downloading part {0} of {1}, Error: {2}", new object[] { part.PartNumber, part.Hash, error });
 
-            if (m_RecoveryDb.SetPartState(dli, error == null ? ItemState.Received : ItemState.Faulty))
+            if (m_RecoveryDb.SetPartState(part, error == null ? ItemState.Received : ItemState.Faulty))
                 Interlocked.Increment(ref m_FilesDownloaded);
         }
 
