@@ -186,7 +186,7 @@ namespace Telmetra.Lib
                     script.AppendFormat("create partition primary size={0}\n", volume.VolumeSize >> 20);
 
                 if (String.IsNullOrEmpty(volume.Name))
-                    script.AppendFormat("format quick fs=ntfs\n");
+                    script.Append("format quick fs=ntfs\n");
                 else
                     script.AppendFormat("format quick fs=ntfs label=\"{0}\"\n", SanitizeLabel(volume.Name));
 
@@ -196,7 +196,7 @@ namespace Telmetra.Lib
                 if (String.IsNullOrEmpty(oldMountPoint))
                     continue;
 
-                char oldLetter = oldMountPoint.ToCharArray()[0];
+                char oldLetter = oldMountPoint[0];
                 uint bitmask = 1U << (oldLetter - 'A');
                 // The snapshot's own letter is kept when it is free. Otherwise the next free
                 // letter after it is used.
@@ -295,7 +295,7 @@ namespace Telmetra.Lib
 				script.AppendFormat("create partition primary size={0}\n", volume.VolumeSize >> 20);
 
 				if (String.IsNullOrEmpty(volume.Name))
-					script.AppendFormat("format quick fs=ntfs\n");
+					script.Append("format quick fs=ntfs\n");
 				else
 					script.AppendFormat("format quick fs=ntfs label=\"{0}\"\n", SanitizeLabel(volume.Name));
 
@@ -316,7 +316,7 @@ namespace Telmetra.Lib
 			script.Append("create partition primary\n");
 
 			if (String.IsNullOrEmpty(lastVolume.Name))
-				script.AppendFormat("format quick fs=ntfs\n");
+				script.Append("format quick fs=ntfs\n");
 			else
 				script.AppendFormat("format quick fs=ntfs label=\"{0}\"\n", SanitizeLabel(lastVolume.Name));
 

@@ -143,7 +143,7 @@ namespace Telmetra.Lib
 		}
 
 		/// <summary>
-		/// A titled notice with error code 0 and no progress values or object.
+		/// A titled notice with ErrorCode.NoError and no progress values or object.
 		/// </summary>
 		public RestoreEventArgs
 		(
@@ -155,7 +155,7 @@ namespace Telmetra.Lib
 			Message = message;
 			Message2 = null;
 			MessageFile = "";
-			ErrorCode = 0;
+			ErrorCode = ErrorCode.NoError;
 			ProgressProc = -1.0;
 			ProgressFile = -1.0;
 		}

@@ -333,13 +333,11 @@ namespace Telmetra.Lib
                         m_RestoreLog.Warn("creating directory {0}, Exception {1}", new object[] { path, ex });
                     }
 
-                    var created = m_FoldersCreated;
-                    var total = m_TotalFolders;
-                    // total is never zero here, because volumes with no folders were skipped
+                    // m_TotalFolders is never zero here, because volumes with no folders were skipped
                     // above.
-                    var prog = (created * 100d / total);
+                    var prog = (m_FoldersCreated * 100d / m_TotalFolders);
                     
-                    var message = String.Format("Restored folder {0:N0}/{1:N0} - {2}", created, total, path);
+                    var message = String.Format("Restored folder {0:N0}/{1:N0} - {2}", m_FoldersCreated, m_TotalFolders, path);
 
                     args = new RestoreEventArgs("Restoring file system directory structure", ErrorCode.NoError, message, prog, null);
                     if (callback != null)
@@ -470,7 +468,7 @@ namespace Telmetra.Lib
             firstFile.Close(); // done with the first file
 
             // integrity check
-            // step 1 - to make sure file copied has been written out to disk
+            // to make sure file copied has been written out to disk
             FileInfo info;
             info = new FileInfo(firstFilePath);
 
@@ -546,7 +544,7 @@ namespace Telmetra.Lib
         {
             if (p.Status == "Ready")
             {
-                string path = String.Format(@"{0}\{1}_{2}.db", m_DownloadsFolder, p.Hash, p.Part); ;
+                string path = String.Format(@"{0}\{1}_{2}.db", m_DownloadsFolder, p.Hash, p.Part);
 
                 m_RecoveryDb.AddPart(p, path);
             }
@@ -598,10 +596,9 @@ namespace Telmetra.Lib
                 {
                     failedTries++;
 
-                    int tries = failedTries;
-                    if (tries > 10)
+                    if (failedTries > 10)
                     {
-                        m_RestoreLog.Warn("Stopping restore process after {0} failed tries to server", new object[] { tries });
+                        m_RestoreLog.Warn("Stopping restore process after {0} failed tries to server", new object[] { failedTries });
                         return true;
                     }
 
@@ -625,7 +622,7 @@ namespace Telmetra.Lib
 
         }
 
-        void OnSecTankDownloadProgress(Nullable<long> totalBytes, long sizeDone, int prog)
+        void OnSecTankDownloadProgress(long? totalBytes, long sizeDone, int prog)
         {
             string message;
             // totalBytes is null when the total size is unknown, and then only the bytes done are
@@ -787,8 +784,7 @@ namespace Telmetra.Lib
         {
 
             int i = 0;
-            // RestoreFolders has counted the folders of every volume.
-            Int64 totalFolders = m_TotalFolders;
+            // RestoreFolders has counted the folders of every volume in m_TotalFolders.
             foreach (String volume in m_RestoreVolumes)
             {
                 string searchstr = volume;
@@ -798,8 +794,8 @@ namespace Telmetra.Lib
                 {
                     RestoreDirectorySecurity(dirRec);
                     i += 1;
-                    String message = string.Format("Restore meta of {0:N0}/{1:N0} folders", i, totalFolders);
-                    var prog = 100.0 * i / totalFolders;
+                    String message = string.Format("Restore meta of {0:N0}/{1:N0} folders", i, m_TotalFolders);
+                    var prog = 100.0 * i / m_TotalFolders;
                     RestoreEventArgs args = new RestoreEventArgs("Restoring folder metadata", ErrorCode.NoError, message, prog, null);
                     RestoreEventDelegate callback = this.UpdateStatus;
                     if (callback != null)

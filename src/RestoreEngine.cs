@@ -66,7 +66,7 @@ namespace Telmetra.Lib
         public String m_RecoveryDbPath = null;
         public SnapshotDb m_SnapshotDb = null;
         public RecoveryDb m_RecoveryDb = null;
-        public global::Telmetra.Data.Api.RecoverySession m_RecSessionClient = null;
+        public Api.RecoverySession m_RecSessionClient = null;
         public string m_ConfigFolder;
         public string m_SecBlockFolder;
         public string m_FilesFolder;
@@ -239,7 +239,7 @@ namespace Telmetra.Lib
                 return;
             }
 
-            m_RecoveryDb = Telmetra.Data.RecoveryDb.SharedDb;
+            m_RecoveryDb = RecoveryDb.SharedDb;
             // Needs both the open snapshot database and m_RestoreVolumes, because the totals are
             // read per volume.
             InitStats();
@@ -285,10 +285,9 @@ namespace Telmetra.Lib
             args = new RestoreEventArgs("Downloading & restoring your files", "please wait");
             if (UpdateStatus != null)
                 UpdateStatus(args);
-            DateTime now = DateTime.Now;
             // GetDiags switches its time-left estimate to this start time once it is no longer
             // MinValue.
-            m_AssemblyStartTime = now;
+            m_AssemblyStartTime = DateTime.Now;
 
             m_RestoreThreadState = RestoreThreadState.DownloadingAndAssembling;
             if (ReceiveAssembledFiles() < 0)
@@ -328,7 +327,7 @@ namespace Telmetra.Lib
 
             // Drops the borrowed reference so m_FileCopyLog no longer points at the restore log,
             // which is closed just below.
-            if (closeFileCopyLog == true)
+            if (closeFileCopyLog)
                 m_FileCopyLog = null;
 
             m_RestoreLog.Info("Restore completed");
@@ -661,8 +660,7 @@ namespace Telmetra.Lib
                 if (downloadElapsed > 0)
                 {
 
-                    var now = DateTime.Now;
-                    m_LastDownloadTime = now;
+                    m_LastDownloadTime = DateTime.Now;
 
                     Int64 sizeDownloaded = m_RecoveryDb.SizeReceived();
 
@@ -690,7 +688,7 @@ namespace Telmetra.Lib
                 }
 
                 // calculated progress value
-                double progress = (double) m_SizeRestored / (double)m_TotalSize * 100;
+                double progress = (double)m_SizeRestored / m_TotalSize * 100;
                 
                 message = String.Format("Restored {0:N0}/{1:N0} files {2}/{3} @ {4}",
                     new object[] { m_FilesRestored, m_TotalFiles, Formaters.FormatSize(m_SizeRestored), Formaters.FormatSize(m_TotalSize), 
